@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Jotunn.Entities;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 
