@@ -1,4 +1,3 @@
-using HarmonyLib;
 using ShieldBash;
 using UnityEngine;
 using Xunit;
@@ -15,12 +14,6 @@ public class LoadTests
         "WindupLowness", "CrossAmount", "SweepLeft", "DetailedLog"
     };
 
-    static bool Patched(Type type, string method)
-    {
-        Patches info = Harmony.GetPatchInfo(AccessTools.Method(type, method));
-        return info != null && info.Owners.Contains(Plugin.PluginGUID);
-    }
-
     [Fact]
     public void J1_StartWritesEverySettingTakesEditsDropsUnreadKeysAndPatches()
     {
@@ -36,7 +29,7 @@ public class LoadTests
         Assert.Contains("removed 1 unused old settings", scene.Log);
         Assert.Contains("[ShieldBash] 1.0.1 loaded. Key: Mouse0", scene.Log);
         Assert.NotNull(scene.Loader.GetComponent<PoseFix>());
-        Assert.True(Patched(typeof(Humanoid), "StartAttack"));
-        Assert.True(Patched(typeof(Player), "Update"));
+        Assert.True(Scene.Patched(typeof(Humanoid), "StartAttack"));
+        Assert.True(Scene.Patched(typeof(Player), "Update"));
     }
 }

@@ -1,3 +1,4 @@
+using HarmonyLib;
 using ShieldBash;
 using UnityEngine;
 using Xunit;
@@ -47,6 +48,13 @@ internal sealed class Scene : IDisposable
     }
 
     public string Log => _log.ToString();
+
+    /// True when the mod's Harmony has a patch on the method.
+    public static bool Patched(Type type, string method)
+    {
+        Patches info = Harmony.GetPatchInfo(AccessTools.Method(type, method));
+        return info != null && info.Owners.Contains(Plugin.PluginGUID);
+    }
 
     public GameObject Make(string name)
     {
