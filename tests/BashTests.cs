@@ -34,8 +34,7 @@ public class BashTests
         Assert.Equal(85f, scene.Player.m_stamina);
         Assert.False(scene.Player.InAttack());
         scene.Run(0.3f);
-        Input.Press(KeyCode.Mouse0);
-        scene.Run(Scene.Frame);
+        Assert.False(scene.Player.StartAttack(null, false));
         Assert.False(scene.Player.InAttack());
 
         scene.Run(2f);
