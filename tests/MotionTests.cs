@@ -70,14 +70,7 @@ public class MotionTests
         Vector3 target = shoulder + new Vector3(0f, -0.1f, 0.4f);
         Vector3 hint = shoulder + new Vector3(0f, -0.3f, -0.3f);
 
-        TwoBoneIK.Solve(arm.Upper, arm.Lower, arm.Hand, target, hint, 0.5f);
-        float halfway = Vector3.Distance(arm.Hand.position, target);
-        Assert.InRange(halfway, 0.01f, Vector3.Distance(handStart, target) - 0.01f);
-
         var layer = new BoneLayer();
-        var rig = new GameObject("Rig2");
-        Scene.Skeleton(rig);
-        arm = ArmChain.Left(rig);
         arm.AddTo(layer);
         layer.Begin();
         arm.Pin(target, Quaternion.identity, hint, 1f);
@@ -93,8 +86,11 @@ public class MotionTests
         Assert.True(Quaternion.Dot(arm.Upper.localRotation, animated) > 0.99999f);
         Assert.True(Quaternion.Dot(arm.Lower.localRotation, lowerStart) > 0.99999f);
         Assert.True(Quaternion.Dot(arm.Hand.localRotation, Quaternion.identity) > 0.99999f);
+
+        arm.Upper.localRotation = Quaternion.identity;
+        TwoBoneIK.Solve(arm.Upper, arm.Lower, arm.Hand, target, hint, 0.5f);
+        Assert.InRange(Vector3.Distance(arm.Hand.position, target), 0.01f, Vector3.Distance(handStart, target) - 0.01f);
         UnityEngine.Object.Destroy(root);
-        UnityEngine.Object.Destroy(rig);
     }
 
     [Fact]
