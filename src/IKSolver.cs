@@ -69,7 +69,7 @@ namespace ShieldBash
             lower.rotation = Quaternion.AngleAxis((bDesired - bCurrent) * Mathf.Rad2Deg, bendAxis) * lower.rotation;
             Quaternion qBend = Quaternion.AngleAxis((aDesired - aCurrent) * Mathf.Rad2Deg, bendAxis);
             Quaternion qSwing = hasSwing ? Quaternion.AngleAxis(aTarget * Mathf.Rad2Deg, swingAxis) : Quaternion.identity;
-            upper.rotation = qBend * qSwing * qU;
+            upper.rotation = qSwing * qBend * qU;
 
             // Partial weight slerps both bones between the saved and solved rotations.
             if (weight < 0.9999f)

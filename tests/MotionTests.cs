@@ -90,6 +90,13 @@ public class MotionTests
         arm.Upper.localRotation = Quaternion.identity;
         TwoBoneIK.Solve(arm.Upper, arm.Lower, arm.Hand, target, hint, 0.5f);
         Assert.InRange(Vector3.Distance(arm.Hand.position, target), 0.01f, Vector3.Distance(handStart, target) - 0.01f);
+
+        // A target off the arm's plane takes a swing after the bend.
+        arm.Upper.localRotation = Quaternion.identity;
+        arm.Lower.localRotation = lowerStart;
+        Vector3 aside = shoulder + new Vector3(0.2f, 0.05f, 0.2f);
+        TwoBoneIK.Solve(arm.Upper, arm.Lower, arm.Hand, aside, hint, 1f);
+        Assert.True(Vector3.Distance(arm.Hand.position, aside) < 0.001f, Vector3.Distance(arm.Hand.position, aside).ToString());
         UnityEngine.Object.Destroy(root);
     }
 
