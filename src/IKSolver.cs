@@ -211,9 +211,6 @@ namespace ShieldBash
             return a;
         }
 
-        /// <summary>
-        /// Leg chains reuse Upper, Lower and Hand as thigh, shin and foot.
-        /// </summary>
         public static ArmChain Right(GameObject root)
         {
             ArmChain a = new ArmChain();
@@ -233,6 +230,9 @@ namespace ShieldBash
             layer.Add(Hand, true);
         }
 
+        /// <summary>
+        /// Leg chains reuse Upper, Lower and Hand as thigh, shin and foot.
+        /// </summary>
         public static ArmChain LeftLeg(GameObject root)
         {
             ArmChain a = new ArmChain();
